@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TopoMap
+{
+    public partial class App : Application
+    {
+    }
+}
