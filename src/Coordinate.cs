@@ -687,7 +687,7 @@ namespace TopoMap
             double deltaLongitude = (term_4 - term_5 + term_6) / Math.Cos(cValue);
 
 
-            _latitude =  180.0 * (cValue - rho * (term_1 + term_2 + term_3)) / Math.PI;
+            _latitude =  180.0 * (cValue - rho * (term_1 - term_2 + term_3)) / Math.PI;
             _longitude = utmCentralMeridian - deltaLongitude * 180.0 / Math.PI;
 
         }

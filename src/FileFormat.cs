@@ -12,6 +12,8 @@ namespace TopoMap
 		protected FileFormat(MapDescriptor mapDescriptor, TileCache tileCache, Map map)
 			: base(mapDescriptor, tileCache, map)
 		{
+			// Default extension; subclasses replace it in their constructors.
+			_fileExtension = "JPG";
 		}
 	}
 }

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.IO.Compression;
 
-using TopoMap.Formats;
 
 namespace TopoMap
 {

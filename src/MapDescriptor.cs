@@ -1,6 +1,6 @@
 using System;
 
-using TopoMap.Format;
+using static TopoMap.Format;
 
 namespace TopoMap
 {

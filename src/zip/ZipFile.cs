@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Collections;
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using log4net;
 using File = System.IO.File;
 

@@ -1,0 +1,75 @@
+using System;
+using Xunit;
+using static TopoMap.Coordinate;
+
+namespace TopoMap.Tests
+{
+    public class CoordinateTests
+    {
+        [Fact]
+        public void geographicToUtm()
+        {
+            Coordinate coordinate = Coordinate.create(3.0, 45.0, MapDatum.WGS84);
+
+            Assert.Equal(500000.0, coordinate.getXCoord(MapDatum.WGS84, CoordinateSystem.UTM, 31), 0);
+            Assert.InRange(coordinate.getYCoord(MapDatum.WGS84, CoordinateSystem.UTM, 31), 4982949.4, 4982951.4);
+        }
+
+        [Theory]
+        [InlineData(-0.8, 43.0, 31)]
+        [InlineData(-6.0, 42.0, 30)]
+        public void utmBackToGeographicNearAZoneEdge(double longitude, double latitude, int zone)
+        {
+            Coordinate geographic = Coordinate.create(longitude, latitude, MapDatum.WGS84);
+            double x = geographic.getXCoord(MapDatum.WGS84, CoordinateSystem.UTM, zone);
+            double y = geographic.getYCoord(MapDatum.WGS84, CoordinateSystem.UTM, zone);
+
+            Coordinate back = Coordinate.create(x, y, CoordinateSystem.UTM, zone, MapDatum.WGS84);
+
+            // 1e-5 degrees is about a metre.
+            Assert.InRange(back.getLatitude() - latitude, -1e-5, 1e-5);
+            Assert.InRange(back.getLongitude() - longitude, -1e-5, 1e-5);
+        }
+
+        [Theory]
+        [InlineData(CoordinateSystem.SPHERIC_MERCATOR)]
+        [InlineData(CoordinateSystem.EQUIDISTANT_CYLINDRICAL_46_5)]
+        public void projectionThereAndBack(CoordinateSystem coordinateSystem)
+        {
+            Coordinate geographic = Coordinate.create(7.25, 46.75, MapDatum.WGS84);
+            double x = geographic.getXCoord(MapDatum.WGS84, coordinateSystem);
+            double y = geographic.getYCoord(MapDatum.WGS84, coordinateSystem);
+
+            Coordinate back = Coordinate.create(x, y, coordinateSystem);
+
+            Assert.Equal(7.25, back.getLongitude(), 9);
+            Assert.Equal(46.75, back.getLatitude(), 9);
+        }
+
+        [Fact]
+        public void secondSystemOrOtherDatumThrows()
+        {
+            Coordinate coordinate = Coordinate.create(7.0, 47.0, MapDatum.WGS84);
+            coordinate.getXCoord(MapDatum.WGS84, CoordinateSystem.SPHERIC_MERCATOR);
+
+            Assert.Throws<Exception>(() => coordinate.getYCoord(MapDatum.WGS84, CoordinateSystem.UTM));
+            Assert.Throws<Exception>(() => coordinate.getXCoord(MapDatum.ED1950, CoordinateSystem.SPHERIC_MERCATOR));
+            Assert.Throws<Exception>(() => coordinate.getLatitude(MapDatum.CH1903));
+        }
+
+        [Fact]
+        public void proj4Definitions()
+        {
+            Assert.Equal("+proj=utm +zone=32 +south +ellps=WGS84 +datum=WGS84 +units=m +no_defs",
+                Coordinate.getProj4(MapDatum.WGS84, CoordinateSystem.UTM, -32));
+            Assert.Contains("+proj=eqc ", Coordinate.getProj4(MapDatum.WGS84, CoordinateSystem.EQUIDISTANT_CYLINDRICAL_46_5, 0));
+            Assert.Contains(" +lat_ts=46.5 ", Coordinate.getProj4(MapDatum.WGS84, CoordinateSystem.EQUIDISTANT_CYLINDRICAL_46_5, 0));
+        }
+
+        [Fact]
+        public void dpiOfAZoomLevel()
+        {
+            Assert.Equal(317.5f, new ZoomLevel(0, "1 : 25 000, 2m/Pixel", 2, 25000).getDpi());
+        }
+    }
+}
