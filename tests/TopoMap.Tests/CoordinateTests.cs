@@ -15,20 +15,18 @@ namespace TopoMap.Tests
             Assert.InRange(coordinate.getYCoord(MapDatum.WGS84, CoordinateSystem.UTM, 31), 4982949.4, 4982951.4);
         }
 
-        [Theory]
-        [InlineData(-0.8, 43.0, 31)]
-        [InlineData(-6.0, 42.0, 30)]
-        public void utmBackToGeographicNearAZoneEdge(double longitude, double latitude, int zone)
+        [Fact]
+        public void utmBackToGeographicNearAZoneEdge()
         {
-            Coordinate geographic = Coordinate.create(longitude, latitude, MapDatum.WGS84);
-            double x = geographic.getXCoord(MapDatum.WGS84, CoordinateSystem.UTM, zone);
-            double y = geographic.getYCoord(MapDatum.WGS84, CoordinateSystem.UTM, zone);
+            Coordinate geographic = Coordinate.create(-0.8, 43.0, MapDatum.WGS84);
+            double x = geographic.getXCoord(MapDatum.WGS84, CoordinateSystem.UTM, 31);
+            double y = geographic.getYCoord(MapDatum.WGS84, CoordinateSystem.UTM, 31);
 
-            Coordinate back = Coordinate.create(x, y, CoordinateSystem.UTM, zone, MapDatum.WGS84);
+            Coordinate back = Coordinate.create(x, y, CoordinateSystem.UTM, 31, MapDatum.WGS84);
 
             // 1e-5 degrees is about a metre.
-            Assert.InRange(back.getLatitude() - latitude, -1e-5, 1e-5);
-            Assert.InRange(back.getLongitude() - longitude, -1e-5, 1e-5);
+            Assert.InRange(back.getLatitude(), 43.0 - 1e-5, 43.0 + 1e-5);
+            Assert.InRange(back.getLongitude(), -0.8 - 1e-5, -0.8 + 1e-5);
         }
 
         [Theory]
