@@ -21,6 +21,7 @@ namespace TileServer
     public static class Program
     {
         private const int TILE_SIZE = 256;
+        private static readonly object _drawLock = new object();
 
         public static void Main(string[] args)
         {
@@ -88,6 +89,8 @@ namespace TileServer
             {
                 hash = unchecked(hash * 31 + c);
             }
+            // One tile at a time: libgdiplus draws text through fontconfig, which is not safe from several threads at once.
+            lock (_drawLock)
             using (Bitmap bitmap = new Bitmap(TILE_SIZE, TILE_SIZE, PixelFormat.Format24bppRgb))
             using (Graphics graphics = Graphics.FromImage(bitmap))
             using (Font font = new Font(FontFamily.GenericSansSerif, 9))
