@@ -12,6 +12,7 @@ namespace TopoMap
     {
         private static readonly ILog _logger = LogManager.GetLogger(typeof(CookieStore));
 
+        private static readonly object _creationLock = new object();
         private static CookieStore _cookieStore = null;
         private String _cookieString = "";
         private String _sessionId = "";
@@ -23,15 +24,18 @@ namespace TopoMap
         }
 
         /// <summary>
-        /// Lazy creation is not locked, so two threads calling this first at the same time could
-        /// each create an instance.
+        /// Lazy creation is locked, so two threads calling this first at the same time get the
+        /// same instance.
         /// </summary>
         public static CookieStore getCookieStore()
         {
-        	if (_cookieStore == null)
-        	{
-        		_cookieStore = new CookieStore();
-        	}
+            lock (_creationLock)
+            {
+                if (_cookieStore == null)
+                {
+                    _cookieStore = new CookieStore();
+                }
+            }
         	
             return _cookieStore;
         }
@@ -75,7 +79,7 @@ namespace TopoMap
         	Monitor.Enter(this);
         	
     		String result = _cookieString;
-    		_logger.DebugFormat("getCookieString(): cookie = {0}", result);
+    		_logger.DebugFormat("getCookieString(): cookie length = {0}", result.Length);
     		
     		Monitor.Exit(this);
     		
@@ -87,7 +91,7 @@ namespace TopoMap
         	Monitor.Enter(this);
             
         	String result = _sessionId;
-    		_logger.DebugFormat("getSessionId(): sessionId = {0}", result);
+    		_logger.DebugFormat("getSessionId(): sessionId length = {0}", result.Length);
     		
     		Monitor.Exit(this);
     		

@@ -144,6 +144,11 @@ namespace TopoMap
                 _map.push(() => asyncDownloadFileCompleted(sender, arg));   // Note: This event comes now from a  GUI thread. Therefore its needed to push this event into another thread (queued thread)
                 return;
             }
+            // A late completion of a client that checkDownload gave up by force belongs to no attempt.
+            if (sender is WebClient && sender != _webClient)
+            {
+                return;
+            }
 
             bool success = arg.Error == null;
             
@@ -279,7 +284,10 @@ namespace TopoMap
             {
                 try
                 {
-                    _tileCache.tileGet(xTileSeq, yTileSeq, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                    // Disposed at once, so the tile file is not kept open.
+                    using (_tileCache.tileGet(xTileSeq, yTileSeq, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
+                    {
+                    }
                     return;
                 }
                 catch (Exception)
@@ -330,6 +338,13 @@ namespace TopoMap
             if( ticksEllapsedInSecs > _forceCancelDownloadTimeout)
             {
                 _logger.ErrorFormat("checkDownload(): Download will be cancelled by force!");
+
+                // The hung client stays busy, so the retry gets a fresh one with the same proxy and headers.
+                WebClient webClient = new WebClient();
+                webClient.Proxy = _webClient.Proxy;
+                webClient.Headers = _webClient.Headers;
+                webClient.DownloadFileCompleted += new AsyncCompletedEventHandler(asyncDownloadFileCompleted);
+                _webClient = webClient;
 
                 Exception e = new WebException( "Request was cancelled by force", WebExceptionStatus.Timeout);
                 AsyncCompletedEventArgs arg = new AsyncCompletedEventArgs(e, true, this);

@@ -110,7 +110,8 @@ namespace TopoMap
                 // CookieContainer is used for remembering cookies automatically
                 httpWebRequest.CookieContainer = container;
                 _logger.DebugFormat("fetchCookie: Enter GetResponse");
-                httpWebRequest.GetResponse();
+                // Closed at once to free the connection; the cookies are already in the container.
+                httpWebRequest.GetResponse().Close();
                 _logger.DebugFormat("fetchCookie: Exit GetResponse");
 
                 string cookie = "";
@@ -131,7 +132,7 @@ namespace TopoMap
                     if (count-- > 1)
                         cookie += "; ";
                 }
-                _logger.DebugFormat("fetchCookie: There is a new cookie: {0}", cookie);
+                _logger.DebugFormat("fetchCookie: There is a new cookie of length {0}", cookie.Length);
                 return cookie;
 
             }
@@ -223,7 +224,7 @@ namespace TopoMap
               }
               if (tileSeq >= 62 && tileSeq <= 3905)
               {
-                 return getCode(tileSeq, 2);
+                 return getCode(tileSeq - 62, 2);
               }
               if (tileSeq >= 3906 && tileSeq <= 242233)
               {

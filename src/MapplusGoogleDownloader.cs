@@ -107,7 +107,7 @@ namespace TopoMap
 
         /// <summary>
         /// Returns the first sessID found in the home page, or "" on failure or when none is found.
-        /// The response and reader are not closed here.
+        /// The response and reader are closed on every return.
         /// </summary>
         private String getSessionId()
         {
@@ -117,29 +117,32 @@ namespace TopoMap
                     (HttpWebRequest) WebRequest.Create("http://www.mapplus.ch");
             	if (_webProxy != null)
             		webRequest.Proxy = _webProxy;
-                HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
-                Stream resStream = webResponse.GetResponseStream();
-
-                Encoding encode = System.Text.Encoding.GetEncoding("utf-8");
-                StreamReader streamReader = new StreamReader(resStream, encode);
-
-                // Is there a sessId inside that line?
-                String line;
-                do
+                using (HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse())
                 {
-                    line = streamReader.ReadLine();
-                    if (line != null && line.Contains("sessID"))
+                    Stream resStream = webResponse.GetResponseStream();
+
+                    Encoding encode = System.Text.Encoding.GetEncoding("utf-8");
+                    using (StreamReader streamReader = new StreamReader(resStream, encode))
                     {
-                        String sessId = parseSessionId(line);
-                        // parseSessionId returns "" rather than null when no id is found, so an
-                        // empty string can be returned from here.
-                        if (sessId != null)
+                        // Is there a sessId inside that line?
+                        String line;
+                        do
                         {
-                            _logger.InfoFormat("getSessionId() sessId={0}", sessId);
-                            return sessId;
-                        }
+                            line = streamReader.ReadLine();
+                            if (line != null && line.Contains("sessID"))
+                            {
+                                String sessId = parseSessionId(line);
+                                // parseSessionId returns "" when the line has no id, so the scan
+                                // goes on with the next line.
+                                if (sessId != "")
+                                {
+                                    _logger.InfoFormat("getSessionId() sessId of length {0}", sessId.Length);
+                                    return sessId;
+                                }
+                            }
+                        } while (line != null);
                     }
-                } while (line != null);
+                }
 
                 return "";
             }
