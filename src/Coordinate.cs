@@ -75,14 +75,17 @@ namespace TopoMap
                     fromUTMtoGEOGRAFICAL(_xCoord, _yCoord, _zone);
                     break;
 
-                // x/y are not stored for spherical Mercator or equidistant input, so
-                // _xCoord/_yCoord stay 0 while _coordinateSystem is already set; later
-                // getXCoord/getYCoord calls return 0 for these.
+                // x/y are stored for spherical Mercator and equidistant input too, so later
+                // getXCoord/getYCoord calls for that system return them.
                 case CoordinateSystem.SPHERIC_MERCATOR:
+                    _xCoord = xCoord;
+                    _yCoord = yCoord;
                     fromSPHERIC_MERCATOR_toGEOGRAPHICAL(xCoord, yCoord);
                     break;
 
                 default:
+                    _xCoord = xCoord;
+                    _yCoord = yCoord;
                     double standardParallel = getStandardParallel(coordinateSystem);
                     fromEQUIDISTANT_CYLINDRICALtoGEOGRAPHICAL(xCoord, yCoord, standardParallel);
                     break;
@@ -191,9 +194,8 @@ namespace TopoMap
             // and getStandardParallel throws.
             double standardParallel = getStandardParallel(coordinateSystem);
 
-            // The standard parallel goes into +lat_ts using the current culture's number format,
-            // so a comma decimal separator would appear for 46.5 in some locales.
-            string s = string.Format("+title=Geoportail +proj=eqc +nadgrids=null +towgs84=0.0000,0.0000,0.0000 +a=6378137.0000 +rf=298.2572221010000 +lat_0=0.000000000 +lon_0=0.000000000 +lat_ts={0} +x_0=0.000 +y_0=0.000 +units=m +no_defs", standardParallel);
+            // The standard parallel goes into +lat_ts with a decimal point, whatever the culture.
+            string s = string.Format(System.Globalization.CultureInfo.InvariantCulture, "+title=Geoportail +proj=eqc +nadgrids=null +towgs84=0.0000,0.0000,0.0000 +a=6378137.0000 +rf=298.2572221010000 +lat_0=0.000000000 +lon_0=0.000000000 +lat_ts={0} +x_0=0.000 +y_0=0.000 +units=m +no_defs", standardParallel);
             return s;
         }
 
@@ -422,14 +424,15 @@ namespace TopoMap
         private string convertToDegreeMinutesSeconds(double decimalDegree)
         {
 
-            // The cast truncates toward zero, so for values between -1 and 0 the minus sign is
-            // lost from the degree field.
+            // The cast truncates toward zero, so for values between -1 and 0 the degree field is 0
+            // and the minus sign is written in front of it.
             int degrees = (int)decimalDegree;
             double remainingMinutesD = Math.Abs((decimalDegree - degrees)) * 60.0;
             int minutes = (int)remainingMinutesD;
             double remainingSecondsD = (remainingMinutesD - minutes) * 60.0;
             double seconds = remainingSecondsD;
-            return String.Format("{0:D3}° {1:D2}' {2:F12}\"", degrees, minutes, seconds);
+            string sign = (decimalDegree < 0 && degrees == 0) ? "-" : "";
+            return String.Format("{3}{0:D3}° {1:D2}' {2:F12}\"", degrees, minutes, seconds, sign);
         }
 
         private void fromSPHERIC_MERCATOR_toGEOGRAPHICAL(double xCoord, double yCoord)
@@ -531,13 +534,13 @@ namespace TopoMap
             {
                if (_longitude < 0.0)
                {
-                  // Convert.ToInt32 rounds to nearest rather than truncating, e.g. longitude 8.5
-                  // gives 8.5/6 = 1.42, rounded to 1, plus 31 = zone 32.
-                  _zone = Convert.ToInt32((180.0 + _longitude) / 6.0) + 1;
+                  // Math.Floor keeps the zone whose 6 degree band holds the longitude, e.g.
+                  // longitude 9.5 gives 9.5/6 = 1.58, floored to 1, plus 31 = zone 32.
+                  _zone = Convert.ToInt32(Math.Floor((180.0 + _longitude) / 6.0)) + 1;
                }
                else
                {
-                  _zone = Convert.ToInt32((_longitude) / 6.0) + 31;
+                  _zone = Convert.ToInt32(Math.Floor((_longitude) / 6.0)) + 31;
                }
             }
             else
@@ -620,7 +623,7 @@ namespace TopoMap
             else
             {
                 // Southern hemisphere: distance from the false northing, so the resulting latitude
-                // comes out positive and is then subtracted below.
+                // comes out positive and is then negated below.
                 fi = (10000000.0 - yCoord) / mapScaleFactor;
             }
 
@@ -673,11 +676,11 @@ namespace TopoMap
 
             double utmCentralMeridian = 0.0;
 
-            // For a non-positive zone the central meridian is fixed at 3 degrees instead of being
-            // derived from the zone number.
-            if (zone > 0)
+            // A southern zone counts by its number, like a northern one; only zone 0 fixes the
+            // central meridian at 3 degrees.
+            if (zone != 0)
             {
-                utmCentralMeridian = 6 * zone - 183;
+                utmCentralMeridian = 6 * Math.Abs(zone) - 183;
             }
             else
             {
@@ -688,6 +691,10 @@ namespace TopoMap
 
 
             _latitude =  180.0 * (cValue - rho * (term_1 - term_2 + term_3)) / Math.PI;
+            if (!isNorthernHemisphere)
+            {
+                _latitude = -_latitude;
+            }
             _longitude = utmCentralMeridian - deltaLongitude * 180.0 / Math.PI;
 
         }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Drawing;
+using System.Globalization;
 using System.Threading;
 using System.Collections.Concurrent;
 using System.Windows;
@@ -295,16 +296,22 @@ namespace TopoMap
                     {
                         if (_tileCache.tileExists(xTileSeq, yTileSeq))
                         {
-                            Bitmap insertingBitmap = _tileCache.tileGet(xTileSeq, yTileSeq, pixelFormat );
-                                
-                            // insert bitmap at the correct position
-                            int posX, posY;
-                            posX = x * _mapDescriptor.xPixelIn;
-                            // Bitmap rows run top to bottom while tile sequence y grows upward, so
-                            // tile row 0 goes at the bottom. Example with _yFactor 13 and yPixelIn
-                            // 256: y = 0 gives posY = 12 * 256 = 3072, and y = 12 gives posY = 0.
-                            posY = (_yFactor - y - 1) * _mapDescriptor.yPixelIn;
-                            insertBitmap(resultBitmap, insertingBitmap, posX, posY);
+                            // Disposed before a failure is handled below, so the tile can be deleted.
+                            using (Bitmap insertingBitmap = _tileCache.tileGet(xTileSeq, yTileSeq, pixelFormat ))
+                            {
+                                // insert bitmap at the correct position
+                                int posX, posY;
+                                posX = x * _mapDescriptor.xPixelIn;
+                                // Bitmap rows run top to bottom while tile sequence y grows upward, so
+                                // tile row 0 goes at the bottom. Example with _yFactor 13 and yPixelIn
+                                // 256: y = 0 gives posY = 12 * 256 = 3072, and y = 12 gives posY = 0.
+                                posY = (_yFactor - y - 1) * _mapDescriptor.yPixelIn;
+                                // A tile of the wrong size or pixel format is handled as a bad tile.
+                                if (!insertBitmap(resultBitmap, insertingBitmap, posX, posY))
+                                {
+                                    throw new Exception("mergeMap(): Tile does not fit into the map");
+                                }
+                            }
                         }
 
                     }
@@ -322,6 +329,7 @@ namespace TopoMap
                         // next run can fetch it again. The whole map is then abandoned and not
                         // saved, so existsMap stays false for it and a later run builds it again.
                         _tileCache.tileDelete(xTileSeq, yTileSeq);
+                        resultBitmap.Dispose();
                         return false; 
                     }
                 }
@@ -331,6 +339,7 @@ namespace TopoMap
             // jetzt speichern
             if (!saveMap(ref resultBitmap, xMapSeq, yMapSeq))
             {
+                resultBitmap.Dispose();
                 return false;
             }
             resultBitmap.Dispose();
@@ -396,16 +405,16 @@ namespace TopoMap
 			// write the world file
 			using (var worldFile = new System.IO.StreamWriter(fileName))
 			{
-				worldFile.WriteLine(_zoomLevel.pixelSize.ToString());
+				worldFile.WriteLine(_zoomLevel.pixelSize.ToString(CultureInfo.InvariantCulture));
 				worldFile.WriteLine("0");
 				worldFile.WriteLine("0");
 				// Negative because image rows grow downward while northing grows upward.
-				worldFile.WriteLine((-_zoomLevel.pixelSize).ToString());
+				worldFile.WriteLine((-_zoomLevel.pixelSize).ToString(CultureInfo.InvariantCulture));
                 // World files give the centre of the upper-left pixel, so half a pixel is added to
                 // the left edge and subtracted from the top edge. Example with 2 m pixels: a map
                 // left edge at 1000 gives 1001.
-                worldFile.WriteLine((mapOffsetLeft + _zoomLevel.pixelSize / 2).ToString());
-                worldFile.WriteLine((mapOffsetUp + mapMeterHeight - _zoomLevel.pixelSize / 2).ToString());
+                worldFile.WriteLine((mapOffsetLeft + _zoomLevel.pixelSize / 2).ToString(CultureInfo.InvariantCulture));
+                worldFile.WriteLine((mapOffsetUp + mapMeterHeight - _zoomLevel.pixelSize / 2).ToString(CultureInfo.InvariantCulture));
 			}
 
 			return true;
@@ -543,7 +552,7 @@ namespace TopoMap
                     lastPoint = 5;
                     // The hemisphere letter also repeats as the last field, because {2} appears
                     // twice.
-                    mapFile.WriteLine(String.Format("Point01,xy,{0},{1},in, deg, , ,{2}, , ,{3}, grid, {4}, {5:F2}, {6:F2}, {2}",
+                    mapFile.WriteLine(String.Format(CultureInfo.InvariantCulture, "Point01,xy,{0},{1},in, deg, , ,{2}, , ,{3}, grid, {4}, {5:F2}, {6:F2}, {2}",
                         0,0,
                         (startPointUpperLeft.getLatitude()<0)? "S":"N",
                         (startPointUpperLeft.getLongitude()<0)?"W":"E",
@@ -551,7 +560,7 @@ namespace TopoMap
                         startPointUpperLeft.getXCoord(_mapDescriptor.mapDatum, _mapDescriptor.coordinateSystem),
                         startPointUpperLeft.getYCoord(_mapDescriptor.mapDatum, _mapDescriptor.coordinateSystem)
                     ));
-                    mapFile.WriteLine(String.Format("Point02,xy,{0},{1},in, deg, , ,{2}, , ,{3}, grid, {4}, {5:F2}, {6:F2}, {2}",
+                    mapFile.WriteLine(String.Format(CultureInfo.InvariantCulture, "Point02,xy,{0},{1},in, deg, , ,{2}, , ,{3}, grid, {4}, {5:F2}, {6:F2}, {2}",
                         _mapDescriptor.xPixelOut, 0,
                         (startPointUpperRight.getLatitude()<0)? "S":"N",
                         (startPointUpperRight.getLongitude()<0)?"W":"E",
@@ -559,7 +568,7 @@ namespace TopoMap
                         startPointUpperRight.getXCoord(_mapDescriptor.mapDatum, _mapDescriptor.coordinateSystem),
                         startPointUpperRight.getYCoord(_mapDescriptor.mapDatum, _mapDescriptor.coordinateSystem)
                     ));
-                    mapFile.WriteLine(String.Format("Point03,xy,{0},{1},in, deg, , ,{2}, , ,{3}, grid, {4}, {5:F2}, {6:F2}, {2}",
+                    mapFile.WriteLine(String.Format(CultureInfo.InvariantCulture, "Point03,xy,{0},{1},in, deg, , ,{2}, , ,{3}, grid, {4}, {5:F2}, {6:F2}, {2}",
                         _mapDescriptor.xPixelOut, _mapDescriptor.yPixelOut,
                         (startPointLowerRight.getLatitude()<0)? "S":"N",
                         (startPointLowerRight.getLongitude()<0)?"W":"E",
@@ -567,7 +576,7 @@ namespace TopoMap
                         startPointLowerRight.getXCoord(_mapDescriptor.mapDatum, _mapDescriptor.coordinateSystem),
                         startPointLowerRight.getYCoord(_mapDescriptor.mapDatum, _mapDescriptor.coordinateSystem)
                     ));
-                    mapFile.WriteLine(String.Format("Point04,xy,{0},{1},in, deg, , ,{2}, , ,{3}, grid, {4}, {5:F2}, {6:F2}, {2}",
+                    mapFile.WriteLine(String.Format(CultureInfo.InvariantCulture, "Point04,xy,{0},{1},in, deg, , ,{2}, , ,{3}, grid, {4}, {5:F2}, {6:F2}, {2}",
                         0, _mapDescriptor.yPixelOut, 
                         (startPointLowerLeft.getLatitude()<0)? "S":"N",
                         (startPointLowerLeft.getLongitude()<0)?"W":"E",
@@ -596,11 +605,11 @@ namespace TopoMap
                 mapFile.WriteLine(String.Format("MMPXY,4,{0},{1}",0,_mapDescriptor.yPixelOut));
 
 
-                mapFile.WriteLine(String.Format("MMPLL,1,{0},{1}", startPointUpperLeft.getLongitude(), startPointUpperLeft.getLatitude()));
-                mapFile.WriteLine(String.Format("MMPLL,2,{0},{1}", startPointUpperRight.getLongitude(), startPointUpperRight.getLatitude()));
-                mapFile.WriteLine(String.Format("MMPLL,3,{0},{1}", startPointLowerRight.getLongitude(), startPointLowerRight.getLatitude()));
-                mapFile.WriteLine(String.Format("MMPLL,4,{0},{1}", startPointLowerLeft.getLongitude(), startPointLowerLeft.getLatitude()));
-                mapFile.WriteLine(String.Format("MM1B,{0}",_zoomLevel.pixelSize));
+                mapFile.WriteLine(String.Format(CultureInfo.InvariantCulture, "MMPLL,1,{0},{1}", startPointUpperLeft.getLongitude(), startPointUpperLeft.getLatitude()));
+                mapFile.WriteLine(String.Format(CultureInfo.InvariantCulture, "MMPLL,2,{0},{1}", startPointUpperRight.getLongitude(), startPointUpperRight.getLatitude()));
+                mapFile.WriteLine(String.Format(CultureInfo.InvariantCulture, "MMPLL,3,{0},{1}", startPointLowerRight.getLongitude(), startPointLowerRight.getLatitude()));
+                mapFile.WriteLine(String.Format(CultureInfo.InvariantCulture, "MMPLL,4,{0},{1}", startPointLowerLeft.getLongitude(), startPointLowerLeft.getLatitude()));
+                mapFile.WriteLine(String.Format(CultureInfo.InvariantCulture, "MM1B,{0}",_zoomLevel.pixelSize));
                 mapFile.WriteLine("MOP,Map Open Position,0,0");
                 mapFile.WriteLine(String.Format("IWH,Map Image Width/Height,{0},{1}",_mapDescriptor.xPixelOut, _mapDescriptor.yPixelOut));
 

@@ -36,9 +36,7 @@ namespace TopoMap
             bool successfull;
             for (int yMapSeq = _yMapSeqUp - 1; yMapSeq >= _yMapSeqDown; yMapSeq--)
             {
-                // The inner loop's upper bound is _xTileSeqRight, not _xMapSeqRight, so the number
-                // of updates matches n only when the two are equal.
-                for (int xMapSeq = _xMapSeqLeft; xMapSeq < _xTileSeqRight; xMapSeq++)
+                for (int xMapSeq = _xMapSeqLeft; xMapSeq < _xMapSeqRight; xMapSeq++)
                 {
                     successfull = handleMap(xMapSeq, yMapSeq);
                     _map.updateProgress(Map.StepEnum.STEP2_MERGE, successfull);
@@ -125,6 +123,7 @@ namespace TopoMap
 		            {
 		                Bitmap outputBitmap = _tileCache.tileGet(xMapSeq, yMapSeq, pixelFormat);
 		                result = saveMap(ref outputBitmap, xMapSeq, yMapSeq);
+		                outputBitmap.Dispose();
 		            }
 		            else
 		            {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 using log4net;
 
@@ -270,19 +271,19 @@ namespace TopoMap
             xmlAttribute = doc.CreateAttribute("minLat");
             // Takes the inner edge of each pair so that the bounds sit inside the projected
             // corners, which need not be a rectangle in latitude and longitude.
-            xmlAttribute.Value = Convert.ToString(Math.Max(minLat01, minLat10));
+            xmlAttribute.Value = Convert.ToString(Math.Max(minLat01, minLat10), CultureInfo.InvariantCulture);
             nodeMapBounds.Attributes.Append(xmlAttribute);
 
             xmlAttribute = doc.CreateAttribute("maxLat");
-            xmlAttribute.Value = Convert.ToString(Math.Min(maxLat01, maxLat10));
+            xmlAttribute.Value = Convert.ToString(Math.Min(maxLat01, maxLat10), CultureInfo.InvariantCulture);
             nodeMapBounds.Attributes.Append(xmlAttribute);
 
             xmlAttribute = doc.CreateAttribute("minLon");
-            xmlAttribute.Value = Convert.ToString(Math.Max(minLon01, maxLon01));
+            xmlAttribute.Value = Convert.ToString(Math.Max(minLon01, maxLon01), CultureInfo.InvariantCulture);
             nodeMapBounds.Attributes.Append(xmlAttribute);
 
             xmlAttribute = doc.CreateAttribute("maxLon");
-            xmlAttribute.Value = Convert.ToString(Math.Min(minLon10, maxLon10));
+            xmlAttribute.Value = Convert.ToString(Math.Min(minLon10, maxLon10), CultureInfo.InvariantCulture);
             nodeMapBounds.Attributes.Append(xmlAttribute);
 
             XmlNode
@@ -315,13 +316,12 @@ namespace TopoMap
             calibrationPointNode.Attributes.Append(xmlAttribute);
 
             xmlAttribute = doc.CreateAttribute("lon");
-            // Convert.ToString uses the current culture, so the decimal separator depends on the
-            // machine's locale.
-            xmlAttribute.Value = Convert.ToString(lon);
+            // Written with a decimal point, whatever the machine's locale.
+            xmlAttribute.Value = Convert.ToString(lon, CultureInfo.InvariantCulture);
             calibrationPointNode.Attributes.Append(xmlAttribute);
 
             xmlAttribute = doc.CreateAttribute("lat");
-            xmlAttribute.Value = Convert.ToString(lat);
+            xmlAttribute.Value = Convert.ToString(lat, CultureInfo.InvariantCulture);
             calibrationPointNode.Attributes.Append(xmlAttribute);
         }
 
@@ -337,6 +337,7 @@ namespace TopoMap
                 string
                     buffer =
                         String.Format(
+                            CultureInfo.InvariantCulture,
                             "Equirectangular,{0}",
                             standardParallel);
 

@@ -216,13 +216,13 @@ namespace TopoMap
         /// </summary>
         protected bool insertMap(int x, int y, int z, int s, Bitmap bitmap)
         {
+            SQLiteConnection
+                connection = new SQLiteConnection();
+
             try
             {
                 byte[]
                     bytearray = getByteArray(bitmap);
-
-                SQLiteConnection
-                    connection = new SQLiteConnection();
 
                 // New=False opens the database built by createDatabase rather than starting a
                 // fresh one.
@@ -262,6 +262,8 @@ namespace TopoMap
                     e)
             {
                 _logger.ErrorFormat("insertMap(): Exception = {0}", e.ToString());
+                // Releases the database file, which an open connection would keep locked.
+                connection.Dispose();
                 return (false);
             }
 
@@ -292,13 +294,25 @@ namespace TopoMap
 
             command.CommandText = commandString;
 
-            // ExecuteScalar gives null when no row matches, which then fails when the stream is
-            // built.
+            // ExecuteScalar gives null when no row matches, reported as a missing tile (null).
+            // The connection is closed even when the query throws.
             byte[]
-                bytearray = (byte[])command.ExecuteScalar();
+                bytearray;
 
-            command.Dispose();
-            connection.Close();
+            try
+            {
+                bytearray = (byte[])command.ExecuteScalar();
+            }
+            finally
+            {
+                command.Dispose();
+                connection.Close();
+            }
+
+            if (bytearray == null)
+            {
+                return (null);
+            }
 
             MemoryStream
                 ms = new MemoryStream(bytearray);

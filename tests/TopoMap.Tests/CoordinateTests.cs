@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.Threading;
 using Xunit;
 using static TopoMap.Coordinate;
 
@@ -29,6 +31,29 @@ namespace TopoMap.Tests
             Assert.InRange(back.getLongitude(), -0.8 - 1e-5, -0.8 + 1e-5);
         }
 
+        [Fact]
+        public void zoneZeroTakesTheZoneOfTheLongitude()
+        {
+            Assert.Equal(Coordinate.create(9.5, 47.0, MapDatum.WGS84).getXCoord(MapDatum.WGS84, CoordinateSystem.UTM, 32),
+                Coordinate.create(9.5, 47.0, MapDatum.WGS84).getXCoord(MapDatum.WGS84, CoordinateSystem.UTM, 0));
+            Assert.Equal(Coordinate.create(-0.8, 43.0, MapDatum.WGS84).getXCoord(MapDatum.WGS84, CoordinateSystem.UTM, 30),
+                Coordinate.create(-0.8, 43.0, MapDatum.WGS84).getXCoord(MapDatum.WGS84, CoordinateSystem.UTM, 0));
+        }
+
+        [Fact]
+        public void southernZoneGivesASouthernPointOfThatZone()
+        {
+            // The southern point mirrors the northern one about the equator: its northing is 10,000,000 m less the northern one.
+            Coordinate north = Coordinate.create(15.5, 30.0, MapDatum.WGS84);
+            double x = north.getXCoord(MapDatum.WGS84, CoordinateSystem.UTM, 33);
+            double y = north.getYCoord(MapDatum.WGS84, CoordinateSystem.UTM, 33);
+
+            Coordinate south = Coordinate.create(x, 10000000.0 - y, CoordinateSystem.UTM, -33, MapDatum.WGS84);
+
+            Assert.InRange(south.getLatitude(), -30.0 - 1e-5, -30.0 + 1e-5);
+            Assert.InRange(south.getLongitude(), 15.5 - 1e-5, 15.5 + 1e-5);
+        }
+
         [Theory]
         [InlineData(CoordinateSystem.SPHERIC_MERCATOR)]
         [InlineData(CoordinateSystem.EQUIDISTANT_CYLINDRICAL_46_5)]
@@ -42,6 +67,8 @@ namespace TopoMap.Tests
 
             Assert.Equal(7.25, back.getLongitude(), 9);
             Assert.Equal(46.75, back.getLatitude(), 9);
+            Assert.Equal(x, back.getXCoord(MapDatum.WGS84, coordinateSystem));
+            Assert.Equal(y, back.getYCoord(MapDatum.WGS84, coordinateSystem));
         }
 
         [Fact]
@@ -62,6 +89,17 @@ namespace TopoMap.Tests
                 Coordinate.getProj4(MapDatum.WGS84, CoordinateSystem.UTM, -32));
             Assert.Contains("+proj=eqc ", Coordinate.getProj4(MapDatum.WGS84, CoordinateSystem.EQUIDISTANT_CYLINDRICAL_46_5, 0));
             Assert.Contains(" +lat_ts=46.5 ", Coordinate.getProj4(MapDatum.WGS84, CoordinateSystem.EQUIDISTANT_CYLINDRICAL_46_5, 0));
+
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Contains(" +lat_ts=46.5 ", Coordinate.getProj4(MapDatum.WGS84, CoordinateSystem.EQUIDISTANT_CYLINDRICAL_46_5, 0));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
