@@ -321,7 +321,11 @@ namespace TopoMap
         //------
         private void _browse_Click(object sender, RoutedEventArgs e)
         {
-            _browseDialog.ShowDialog();
+            // Cancelled: the storage path stays as it is.
+            if (_browseDialog.ShowDialog() != true)
+            {
+                return;
+            }
             if(_browseDialog.FileName == "" )
             {
                 _storgePathTextBox.Text = "";
@@ -702,9 +706,10 @@ namespace TopoMap
         {
             IFormatter formatter = new SoapFormatter();
 
-            Stream stream = new FileStream(MAP_DESC_FILE_NAME, FileMode.Open, FileAccess.Read, FileShare.Read);
-            _mapDescriptors = (MapDescriptor[])formatter.Deserialize(stream);
-            stream.Close();
+            using (Stream stream = new FileStream(MAP_DESC_FILE_NAME, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                _mapDescriptors = (MapDescriptor[])formatter.Deserialize(stream);
+            }
         }
         //-------
         private void writeMapDescriptors()

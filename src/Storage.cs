@@ -74,15 +74,20 @@ namespace TopoMap
             {
                 Directory.CreateDirectory(destinationFileName);
             }
-            // File.Move throws if the destination exists, so an older tile is removed first.
-            if (File.Exists(destinationFile))
+            // File.Move throws if the destination exists, so an older tile is removed first; the
+            // counter already holds it, so a replaced tile is not counted again.
+            bool replaced = File.Exists(destinationFile);
+            if (replaced)
             {
                 File.Delete(destinationFile);
             }
             File.Move(sourceFile, destinationFile);
 
             //count added file to set file counter
-            incrementNumberOfFiles(destinationFileName);
+            if (!replaced)
+            {
+                incrementNumberOfFiles(destinationFileName);
+            }
         }
 
         public Bitmap tileGet(int xTileSeq, int yTileSeq)
@@ -237,8 +242,8 @@ namespace TopoMap
                 setNumberOfFiles(path);
                 return;
             }
-            // Counter only grows; a replaced tile is still counted again, and tileDelete does not
-            // decrement it.
+            // Counter only grows; tileSet does not count a replaced tile again, but tileDelete does
+            // not decrement it.
             int count = getNumberOfFiles(path);
             File.Delete(readmeFile);
             count++; 

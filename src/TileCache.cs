@@ -44,8 +44,8 @@ namespace TopoMap
                 // stands for the whole row.
                 string path = Path.GetDirectoryName(getPath(xTileSeqLeft, ySeq));
                 // A forced check rebuilds the counter from the actual .jpg files before it is
-                // trusted.
-                if (Properties.Settings.Default.forceDownloadCheck == true)
+                // trusted; a row folder that does not exist yet holds no tiles.
+                if (Properties.Settings.Default.forceDownloadCheck == true && Directory.Exists(path))
                 {
                     refreshNumberOfFiles(path);
                 }
@@ -85,7 +85,8 @@ namespace TopoMap
         }
         /// <summary>
         /// Returns the tile as stored when its format already matches; otherwise it must have the
-        /// descriptor's tile size to be converted, else null.
+        /// descriptor's tile size to be converted, else null. The stored bitmap is disposed when it
+        /// is not returned, so the tile file is not kept open.
         /// </summary>
         public Bitmap tileGet(int xTileSeq, int yTileSeq, PixelFormat pixelFormat)
         {
@@ -97,10 +98,12 @@ namespace TopoMap
                 return bitmap;
             }
             if (bitmap == null) { return null; }
-            if (bitmap.Height != _mapDescriptor.yPixelIn) { return null; }
-            if (bitmap.Width != _mapDescriptor.xPixelIn) { return null; }
+            if (bitmap.Height != _mapDescriptor.yPixelIn) { bitmap.Dispose(); return null; }
+            if (bitmap.Width != _mapDescriptor.xPixelIn) { bitmap.Dispose(); return null; }
             // Example: with 256x256 tiles a 256x255 image gives null instead of being converted.
-            return changePixelFormat(ref bitmap, pixelFormat);
+            Bitmap converted = changePixelFormat(ref bitmap, pixelFormat);
+            bitmap.Dispose();
+            return converted;
         }
 
         public void tileDelete(int xTileSeq, int yTileSeq)

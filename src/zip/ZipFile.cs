@@ -19,9 +19,13 @@ namespace zip
     {
       string[] files = getFilesRecursively(directory);
            
-      // Full paths are passed as both the source and the entry name, so entries keep the complete
-      // source path, drive part included.
-      zip(files, files, zipFile, password);   
+      // Entries are named relative to directory, so unzip places them below its target.
+      string[] names = new string[files.Length];
+      for (int i = 0; i < files.Length; i++)
+      {
+        names[i] = files[i].Substring(directory.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+      }
+      zip(files, names, zipFile, password);   
     }
 	
     /// <summary>
@@ -58,51 +62,52 @@ namespace zip
       try {
         Crc32 crc32 = new Crc32();
 
-        ZipOutputStream zipStream = new ZipOutputStream(File.Create(zipFile));
-
-        zipStream.Password = password;
-
-        zipStream.SetLevel(6); // 0 - store only to 9 - means best compression
-
-        for (int i = 0; i < filePlaces.Length; i++)
+        using (ZipOutputStream zipStream = new ZipOutputStream(File.Create(zipFile)))
         {
-          // Paths that are not existing files are skipped silently, so the archive can be smaller
-          // than the input list.
-          if (File.Exists(filePlaces[i]))
+          zipStream.Password = password;
+
+          zipStream.SetLevel(6); // 0 - store only to 9 - means best compression
+
+          for (int i = 0; i < filePlaces.Length; i++)
           {
-            FileStream fs = File.OpenRead(filePlaces[i]);
+            // Paths that are not existing files are skipped silently, so the archive can be smaller
+            // than the input list.
+            if (File.Exists(filePlaces[i]))
+            {
+              FileStream fs = File.OpenRead(filePlaces[i]);
 
-            // The whole file is loaded into memory, and a single Read is taken as filling the
-            // buffer; Size and Crc are set ahead from this buffer.
-            byte[] buffer = new byte[fs.Length];
-            fs.Read(buffer, 0, buffer.Length);
+              // The whole file is loaded into memory, and a single Read is taken as filling the
+              // buffer; Size and Crc are set ahead from this buffer.
+              byte[] buffer = new byte[fs.Length];
+              fs.Read(buffer, 0, buffer.Length);
 
-            ZipEntry entry = new ZipEntry(filePathes[i]);
+              ZipEntry entry = new ZipEntry(filePathes[i]);
 
-            // Entries get the time of zipping, not the source file's modification time.
-            entry.DateTime = DateTime.Now;
-            entry.Size = fs.Length;
-            fs.Close();
+              // Entries get the time of zipping, not the source file's modification time.
+              entry.DateTime = DateTime.Now;
+              entry.Size = fs.Length;
+              fs.Close();
 
-            crc32.Reset();
-            crc32.Update(buffer);
+              crc32.Reset();
+              crc32.Update(buffer);
 
-            entry.Crc  = crc32.Value;
+              entry.Crc  = crc32.Value;
 
-            zipStream.PutNextEntry(entry);
+              zipStream.PutNextEntry(entry);
 
-            zipStream.Write(buffer, 0, buffer.Length);	
-          }
-        }	
+              zipStream.Write(buffer, 0, buffer.Length);	
+            }
+          }	
 
-        // Finish writes the central directory; without it the archive cannot be read.
-        zipStream.Finish();
-        zipStream.Close();
+          // Finish writes the central directory; without it the archive cannot be read.
+          zipStream.Finish();
+          zipStream.Close();
+        }
       }
       catch (Exception e)
       {
-        // Any failure is wrapped, and on failure the output stream is not closed, so a partial
-        // zipFile can be left behind.
+        // Any failure is wrapped; the output stream is closed, but a partial zipFile can be left
+        // behind.
         throw new Exception("zip(): Exception!", e);
       }
     }
@@ -162,7 +167,8 @@ namespace zip
 
           // Check if filters match
           bool matchFilters = checkFilter(entry.Name, directoryFilter, fileFilter);
-          if (matchFilters)
+          // A directory entry holds no data to write; its files come as entries of their own.
+          if (matchFilters && entry.IsFile)
           {
             // Entries are only written through getTargetPath, so every file lands below the target
             // directory or the whole unzip throws.
@@ -174,32 +180,33 @@ namespace zip
               Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
             }
 
-            FileStream streamWriter = File.Create(targetPath);
-
-            int size = 2048;
-            byte[] data = new byte[2048];
-            int j = 0;
-            while (true) 
+            using (FileStream streamWriter = File.Create(targetPath))
             {
-              // Reads the current entry's decompressed bytes; Read returns 0 at the end of that
-              // entry, not at the end of the archive.
-              size = zipStream.Read(data, 0, data.Length);
-              // read from zip is 0 => end of file
-              if (size <= 0)
+              int size = 2048;
+              byte[] data = new byte[2048];
+              int j = 0;
+              while (true) 
               {
-                break;
-              }
-              streamWriter.Write(data, 0, size);
-              j++;
-              // With 2048-byte reads this caps one entry at roughly 1001 * 2048 bytes, about 2 MB;
-              // a larger entry aborts the unzip and leaves the partly written file open.
-              if (j > 1000)
-              {
-                throw new Exception("Timeout in unzip");
-              }
-            } 
+                // Reads the current entry's decompressed bytes; Read returns 0 at the end of that
+                // entry, not at the end of the archive.
+                size = zipStream.Read(data, 0, data.Length);
+                // read from zip is 0 => end of file
+                if (size <= 0)
+                {
+                  break;
+                }
+                streamWriter.Write(data, 0, size);
+                j++;
+                // The cap allows 1000 reads of 2048 bytes beyond the entry's own size (about 2 MB
+                // when the size is unknown); past it the unzip aborts.
+                if (j > 1000 + entry.Size / data.Length)
+                {
+                  throw new Exception("Timeout in unzip");
+                }
+              } 
 
-            streamWriter.Close();
+              streamWriter.Close();
+            }
           }
 
           i++;
@@ -271,11 +278,15 @@ namespace zip
 
         // remove backslash before star if not the only character
         starIndex = directoryFilter.LastIndexOf('\\');
-        // "maps\*" becomes "maps", then any directory starting with "maps" matches, including
-        // "mapsold"; "*" alone becomes "" and matches every directory.
+        // "maps\*" becomes "maps" and matches "maps" and the directories below it, not a sibling
+        // such as "mapsold"; "maps*" matches both, and "*" alone matches every directory.
         if (starIndex != -1 && starIndex == (directoryFilter.Length-1))
         {
           directoryFilter = directoryFilter.Substring(0, directoryFilter.Length-1); 
+          if (directoryName != directoryFilter && directoryName.IndexOf(directoryFilter + Path.DirectorySeparatorChar) != 0)
+          {
+            return false;
+          }
         }
 
         // With no star the directory must match exactly; a root entry has directory "" and matches

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 
 namespace TopoMap.Tests
@@ -27,6 +28,39 @@ namespace TopoMap.Tests
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(target, "maps", "a.shp")));
             Assert.Equal(new[] { Path.Combine(target, "maps", "a.shp") }, Directory.GetFiles(target, "*", SearchOption.AllDirectories));
             Assert.Equal(path, Environment.CurrentDirectory);
+        }
+
+        [Fact]
+        public void zippedDirectoryUnzipsBelowTheTarget()
+        {
+            write("a.txt", "alpha");
+            string big = new string('x', 3 * 1024 * 1024);
+            write(Path.Combine("sub", "big.txt"), big);
+            string zipFile = Path.Combine(path, "out", "source.zip");
+            zip.ZipFile.zipDirectory(Path.Combine(path, "source"), zipFile, null);
+
+            string target = Path.Combine(path, "target");
+            zip.ZipFile.unzip(zipFile, target, null);
+
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(target, "a.txt")));
+            Assert.Equal(big, File.ReadAllText(Path.Combine(target, "sub", "big.txt")));
+        }
+
+        [Fact]
+        public void directoryEntryIsNoFile()
+        {
+            string zipFile = Path.Combine(path, "folders.zip");
+            using (ZipOutputStream zipStream = new ZipOutputStream(File.Create(zipFile)))
+            {
+                zipStream.PutNextEntry(new ZipEntry("maps/"));
+                zipStream.PutNextEntry(new ZipEntry("maps/a.txt"));
+                zipStream.Write(new byte[] { (byte)'a' }, 0, 1);
+            }
+
+            string target = Path.Combine(path, "target");
+            zip.ZipFile.unzip(zipFile, target, null);
+
+            Assert.Equal("a", File.ReadAllText(Path.Combine(target, "maps", "a.txt")));
         }
 
         [Fact]
