@@ -96,13 +96,13 @@ namespace TopoMap
         /// </summary>
         protected override Boolean saveMap(ref Bitmap outputBitmap, int xMapSeq, int yMapSeq)
         {
-            int pow = 1 << (16 - _zoomLevel.level);
-            int xHalf = xMapSeq + pow/2;
-            int yHalf = pow/2 - yMapSeq - 1;
-            int level = (16 - _zoomLevel.level);
+            int gridSize = 1 << (16 - _zoomLevel.level);
+            int x = xMapSeq + gridSize/2;
+            int y = gridSize/2 - yMapSeq - 1;
+            int z = 16 - _zoomLevel.level;
 
-            // MBTile coordinates are different : xHalf, 2^(16-zoom) - yHalf -1, zoom
-            return insertMap((int)xHalf, (int)yHalf, (int)(level), 0, outputBitmap);
+            // MBTile coordinates are different : x, 2^(16-zoom) - y -1, zoom
+            return insertMap(x, y, z, 0, outputBitmap);
         }
 
         private Boolean handleMap(int xMapSeq, int yMapSeq)

@@ -126,21 +126,21 @@ namespace TopoMap
             // The first child of the root is the top-level MapCalibration written by
             // createGeoreference, under which each layer is nested.
             XmlNode
-                node2 = rootNode.FirstChild;
+                nodeTopMapCalibration = rootNode.FirstChild;
 
             XmlNode
-                node3 = doc.CreateNode(XmlNodeType.Element, "OruxTracker", null);
+                nodeOruxTracker = doc.CreateNode(XmlNodeType.Element, "OruxTracker", null);
 
-            node2.AppendChild(node3);
+            nodeTopMapCalibration.AppendChild(nodeOruxTracker);
 
             xmlAttribute = doc.CreateAttribute("versionCode");
             xmlAttribute.Value = "2.1";
-            node3.Attributes.Append(xmlAttribute);
+            nodeOruxTracker.Attributes.Append(xmlAttribute);
 
             XmlNode
                 nodeMapCalibration = doc.CreateNode(XmlNodeType.Element, "MapCalibration", null);
 
-            node3.AppendChild(nodeMapCalibration);
+            nodeOruxTracker.AppendChild(nodeMapCalibration);
 
             xmlAttribute = doc.CreateAttribute("layers");
             xmlAttribute.Value = "false";
@@ -220,48 +220,47 @@ namespace TopoMap
             nodeMapDimensions.Attributes.Append(xmlAttribute);
 
             // Ground size of one tile: 256 pixels at 10 m each give 2560 m.
-            double pixelSizeX = _mapDescriptor.xPixelOut * _zoomLevel.pixelSize;
-            double pixelSizeY = _mapDescriptor.yPixelOut * _zoomLevel.pixelSize;
-            double xLeftM = _xMapSeqLeft * pixelSizeX;
-            double yDownM = _yMapSeqDown * pixelSizeY;
+            double tileMeterWidth = _mapDescriptor.xPixelOut * _zoomLevel.pixelSize;
+            double tileMeterHeight = _mapDescriptor.yPixelOut * _zoomLevel.pixelSize;
+            double xLeftM = _xMapSeqLeft * tileMeterWidth;
+            double yDownM = _yMapSeqDown * tileMeterHeight;
 
             Coordinate
-                coordinatesTL = Coordinate.create(xLeftM, yDownM, _mapDescriptor.coordinateSystem, _mapDescriptor.zone, _mapDescriptor.mapDatum);
+                coordinatesBL = Coordinate.create(xLeftM, yDownM, _mapDescriptor.coordinateSystem, _mapDescriptor.zone, _mapDescriptor.mapDatum);
 
-            // The TL to BR names here go by the code's own math; yDownM plus height is the upper
-            // edge in map units.
+            // yDownM plus height is the upper edge in map units.
             Coordinate
-                coordinatesBL = Coordinate.create(xLeftM, yDownM + pixelSizeY * yMax, _mapDescriptor.coordinateSystem, _mapDescriptor.zone, _mapDescriptor.mapDatum);
-
-            Coordinate
-                coordinatesTR = Coordinate.create(xLeftM + pixelSizeX * xMax, yDownM, _mapDescriptor.coordinateSystem, _mapDescriptor.zone, _mapDescriptor.mapDatum);
+                coordinatesTL = Coordinate.create(xLeftM, yDownM + tileMeterHeight * yMax, _mapDescriptor.coordinateSystem, _mapDescriptor.zone, _mapDescriptor.mapDatum);
 
             Coordinate
-                coordinatesBR = Coordinate.create(xLeftM + pixelSizeX * xMax, yDownM + pixelSizeY * yMax, _mapDescriptor.coordinateSystem, _mapDescriptor.zone, _mapDescriptor.mapDatum);
+                coordinatesBR = Coordinate.create(xLeftM + tileMeterWidth * xMax, yDownM, _mapDescriptor.coordinateSystem, _mapDescriptor.zone, _mapDescriptor.mapDatum);
+
+            Coordinate
+                coordinatesTR = Coordinate.create(xLeftM + tileMeterWidth * xMax, yDownM + tileMeterHeight * yMax, _mapDescriptor.coordinateSystem, _mapDescriptor.zone, _mapDescriptor.mapDatum);
 
             double
-                minLon01 = coordinatesTL.getLongitude();
+                lonBL = coordinatesBL.getLongitude();
 
             double
-                minLat01 = coordinatesTL.getLatitude();
+                latBL = coordinatesBL.getLatitude();
 
             double
-                maxLon01 = coordinatesBL.getLongitude();
+                lonTL = coordinatesTL.getLongitude();
 
             double
-                maxLat01 = coordinatesBL.getLatitude();
+                latTL = coordinatesTL.getLatitude();
 
             double
-                minLon10 = coordinatesTR.getLongitude();
+                lonBR = coordinatesBR.getLongitude();
 
             double
-                minLat10 = coordinatesTR.getLatitude();
+                latBR = coordinatesBR.getLatitude();
 
             double
-                maxLon10 = coordinatesBR.getLongitude();
+                lonTR = coordinatesTR.getLongitude();
 
             double
-                maxLat10 = coordinatesBR.getLatitude();
+                latTR = coordinatesTR.getLatitude();
 
             XmlNode
                 nodeMapBounds = doc.CreateNode(XmlNodeType.Element, "MapBounds", null);
@@ -271,19 +270,19 @@ namespace TopoMap
             xmlAttribute = doc.CreateAttribute("minLat");
             // Takes the inner edge of each pair so that the bounds sit inside the projected
             // corners, which need not be a rectangle in latitude and longitude.
-            xmlAttribute.Value = Convert.ToString(Math.Max(minLat01, minLat10), CultureInfo.InvariantCulture);
+            xmlAttribute.Value = Convert.ToString(Math.Max(latBL, latBR), CultureInfo.InvariantCulture);
             nodeMapBounds.Attributes.Append(xmlAttribute);
 
             xmlAttribute = doc.CreateAttribute("maxLat");
-            xmlAttribute.Value = Convert.ToString(Math.Min(maxLat01, maxLat10), CultureInfo.InvariantCulture);
+            xmlAttribute.Value = Convert.ToString(Math.Min(latTL, latTR), CultureInfo.InvariantCulture);
             nodeMapBounds.Attributes.Append(xmlAttribute);
 
             xmlAttribute = doc.CreateAttribute("minLon");
-            xmlAttribute.Value = Convert.ToString(Math.Max(minLon01, maxLon01), CultureInfo.InvariantCulture);
+            xmlAttribute.Value = Convert.ToString(Math.Max(lonBL, lonTL), CultureInfo.InvariantCulture);
             nodeMapBounds.Attributes.Append(xmlAttribute);
 
             xmlAttribute = doc.CreateAttribute("maxLon");
-            xmlAttribute.Value = Convert.ToString(Math.Min(minLon10, maxLon10), CultureInfo.InvariantCulture);
+            xmlAttribute.Value = Convert.ToString(Math.Min(lonBR, lonTR), CultureInfo.InvariantCulture);
             nodeMapBounds.Attributes.Append(xmlAttribute);
 
             XmlNode
@@ -291,12 +290,10 @@ namespace TopoMap
 
             nodeMapCalibration.AppendChild(calibrationPointsNode);
 
-            // Corner labels are paired with the coordinates above as shown: TL takes the point at
-            // left and top, and BR the point at right and bottom.
-            addCalibrationPoint(calibrationPointsNode, doc, "TL", maxLon01, maxLat01);
-            addCalibrationPoint(calibrationPointsNode, doc, "BR", minLon10, minLat10);
-            addCalibrationPoint(calibrationPointsNode, doc, "TR", maxLon10, maxLat10);
-            addCalibrationPoint(calibrationPointsNode, doc, "BL", minLon01, minLat01);
+            addCalibrationPoint(calibrationPointsNode, doc, "TL", lonTL, latTL);
+            addCalibrationPoint(calibrationPointsNode, doc, "BR", lonBR, latBR);
+            addCalibrationPoint(calibrationPointsNode, doc, "TR", lonTR, latTR);
+            addCalibrationPoint(calibrationPointsNode, doc, "BL", lonBL, latBL);
 
             doc.Save(_georeferenceFileName);
         }

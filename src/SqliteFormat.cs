@@ -41,21 +41,21 @@ namespace TopoMap
             // Starts min at 15 and max at 0 so that any enabled level replaces them; with no
             // enabled level the range stays 15..0.
             int
-                minZoom3 = 15,
-                maxZoom3 = 0;
+                minLevel = 15,
+                maxLevel = 0;
 
-            foreach (ZoomLevel zoomLevel3 in _mapDescriptor.zoomLevels)
+            foreach (ZoomLevel zoomLevel in _mapDescriptor.zoomLevels)
             {
-                if (zoomLevel3.enable)
+                if (zoomLevel.enable)
                 {
-                    if (zoomLevel3.level > maxZoom3)
+                    if (zoomLevel.level > maxLevel)
                     {
-                        maxZoom3 = zoomLevel3.level;
+                        maxLevel = zoomLevel.level;
                     }
 
-                    if (zoomLevel3.level < minZoom3)
+                    if (zoomLevel.level < minLevel)
                     {
-                        minZoom3 = zoomLevel3.level;
+                        minLevel = zoomLevel.level;
                     }
                 }
             }
@@ -68,19 +68,15 @@ namespace TopoMap
             connection.Open();
 
             SQLiteCommand
-                command = new SQLiteCommand();
-
-            command = connection.CreateCommand();
-
-            int z;
+                command = connection.CreateCommand();
 
             // Levels are stored inverted as 16 minus the level, so the largest level gives the
             // smallest stored zoom; levels 10..14 give minzoom 2 and maxzoom 6.
-            z = 16 - maxZoom3;
-            int zoomLevel = 16 - minZoom3;
+            int minZoom = 16 - maxLevel;
+            int maxZoom = 16 - minLevel;
 
             // insert the zoom range into the database
-            command.CommandText = String.Format("INSERT INTO info(minzoom, maxzoom) VALUES ({0}, {1})", z, zoomLevel);
+            command.CommandText = String.Format("INSERT INTO info(minzoom, maxzoom) VALUES ({0}, {1})", minZoom, maxZoom);
             command.ExecuteNonQuery();
 
             command.Dispose();
@@ -135,14 +131,12 @@ namespace TopoMap
             connection.Open();
 
             SQLiteCommand
-                command = new SQLiteCommand();
-
-            command = connection.CreateCommand();
+                command = connection.CreateCommand();
 
             // execute format specific commands to create the database
-            foreach (string command3 in getCreationQuerry())
+            foreach (string query in getCreationQuerry())
             {
-                command.CommandText = command3;
+                command.CommandText = query;
                 command.ExecuteNonQuery();
             }
 
@@ -169,11 +163,11 @@ namespace TopoMap
             ImageCodecInfo[]
                 encoders = ImageCodecInfo.GetImageEncoders();
 
-            foreach (ImageCodecInfo encoder3 in encoders)
+            foreach (ImageCodecInfo codecInfo in encoders)
             {
-                if (encoder3.FormatID == ImageFormat.Jpeg.Guid)
+                if (codecInfo.FormatID == ImageFormat.Jpeg.Guid)
                 {
-                    jpgInfo = encoder3;
+                    jpgInfo = codecInfo;
                     break;
                 }
             }
@@ -231,9 +225,7 @@ namespace TopoMap
                 connection.Open();
 
                 SQLiteCommand
-                    command = new SQLiteCommand();
-
-                command = connection.CreateCommand();
+                    command = connection.CreateCommand();
 
                 // x, y, z and s are placed into the query text by position; the image goes through
                 // the bitmap parameter, so binary data is never formatted into SQL.
@@ -285,9 +277,7 @@ namespace TopoMap
             connection.Open();
 
             SQLiteCommand
-                command = new SQLiteCommand();
-
-            command = connection.CreateCommand();
+                command = connection.CreateCommand();
 
             string
                 commandString = String.Format(getReadBitmapQuerry(), x, y, z, s);
@@ -336,11 +326,11 @@ namespace TopoMap
             ImageCodecInfo[]
                 encoders = ImageCodecInfo.GetImageEncoders();
 
-            foreach (ImageCodecInfo encoder3 in encoders)
+            foreach (ImageCodecInfo codecInfo in encoders)
             {
-                if (encoder3.FormatID == ImageFormat.Jpeg.Guid)
+                if (codecInfo.FormatID == ImageFormat.Jpeg.Guid)
                 {
-                    jpgInfo = encoder3;
+                    jpgInfo = codecInfo;
                     break;
                 }
             }
