@@ -322,10 +322,9 @@ namespace TopoMap
                 return;
             }
 
-            // DateTime ticks are 100 ns, so 10,000,000 ticks make one second.
-            long ticksEllapsedInSecs = ((System.DateTime.Now.Ticks - _downloadStartTicks) / 10000000);
+            long ellapsedSeconds = ((System.DateTime.Now.Ticks - _downloadStartTicks) / TimeSpan.TicksPerSecond);
 
-            if (ticksEllapsedInSecs > _cancelDownloadTimeout && !_cancelled)
+            if (ellapsedSeconds > _cancelDownloadTimeout && !_cancelled)
             {
                 _logger.ErrorFormat("checkDownload(): Download will be cancelled!");
 
@@ -335,7 +334,7 @@ namespace TopoMap
             // This check is not guarded by _cancelled, so once past the force timeout it runs on
             // every poll until the failure path clears _busy or restarts the download with new
             // start ticks.
-            if( ticksEllapsedInSecs > _forceCancelDownloadTimeout)
+            if( ellapsedSeconds > _forceCancelDownloadTimeout)
             {
                 _logger.ErrorFormat("checkDownload(): Download will be cancelled by force!");
 

@@ -22,15 +22,15 @@ namespace TopoMap
 
         /// <summary>
         /// Tile indices are centred on zero; the server grid is offset by half its width and y is
-        /// flipped, e.g. level 8 gives zoom = 1&lt;&lt;8 = 256, so xTileSeq 0 maps to x 128.
+        /// flipped, e.g. level 8 gives gridSize = 1&lt;&lt;8 = 256, so xTileSeq 0 maps to x 128.
         /// </summary>
         protected override Uri calculateUri(int xTileSeq, int yTileSeq)
         {
 
             // Shift binds looser than subtraction, so this is 1 << (16 - level).
-            int zoom = 1 << 16 - _zoomLevel.level;
-            int x = xTileSeq + zoom / 2;
-            int y = -yTileSeq + zoom / 2 - 1;
+            int gridSize = 1 << 16 - _zoomLevel.level;
+            int x = xTileSeq + gridSize / 2;
+            int y = -yTileSeq + gridSize / 2 - 1;
 
             string path = "";
             if (_zoomLevel.level < 3)

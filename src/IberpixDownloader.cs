@@ -23,23 +23,23 @@ namespace TopoMap
 
         protected override Uri calculateUri(int xTileSeq, int yTileSeq)
         {
-            string zone;
+            string series;
 
             // The 1:1000000 levels use a fixed series name; the others use "mtn" and the scale in
             // thousands, e.g. 25000 gives "mtn25".
-            if (_zoomLevel.resolution == (uint) 1000000)
+            if (_zoomLevel.resolution == 1000000)
             {
-                zone = "millon";
+                series = "millon";
             }
             else
             {
-                zone = String.Format("mtn{0}", _zoomLevel.resolution / 1000);
+                series = String.Format("mtn{0}", _zoomLevel.resolution / 1000);
             }
 
             // Arguments follow the template slots: series, UTM zone, pixelSize*1000 (2 m gives
             // 2000), column, row.
             string uriString = String.Format(_mapDescriptor.uriTemplate
-                                              , zone
+                                              , series
                                               , _mapDescriptor.zone
                                               , _zoomLevel.pixelSize * 1000
                                               , xTileSeq

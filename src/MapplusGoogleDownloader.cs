@@ -22,7 +22,7 @@ namespace TopoMap
 
         /// <summary>
         /// Maps the internal tile sequence into the server grid, whose origin is the centre. With
-        /// level 14, xMax = 4, so xTileSeq -1 gives xTemp 1 and yTileSeq 0 gives yTemp 1.
+        /// level 14, gridSize = 4, so xTileSeq -1 gives x 1 and yTileSeq 0 gives y 1.
         /// </summary>
         protected override Uri calculateUri(int xTileSeq, int yTileSeq)
         {
@@ -36,28 +36,28 @@ namespace TopoMap
 
             // The server zoom is 16 minus the internal level, so the grid holds 2^(16-level) tiles
             // per side.
-            int xMax = (1 << (16 - _zoomLevel.level));
+            int gridSize = (1 << (16 - _zoomLevel.level));
 
-            int xTemp = xTileSeq + (xMax / 2);
+            int x = xTileSeq + (gridSize / 2);
             // The y axis is flipped: internal y grows upward, server y grows downward from the top
             // edge.
-            int yTemp = (xMax / 2) - yTileSeq - 1;
-            // Spreads requests over servers 1 to 3. A negative xTemp+yTemp would give a negative
+            int y = (gridSize / 2) - yTileSeq - 1;
+            // Spreads requests over servers 1 to 3. A negative x+y would give a negative
             // remainder and a server of 0 or below.
-            int server = ((xTemp + yTemp) % 3) + 1;
+            int server = ((x + y) % 3) + 1;
 
-            String zxy = "";
+            String path = "";
             // Below level 3 the template gets an extra path segment made of the leading digits of
-            // xTemp. Substring throws when xTemp has fewer than 4 - level digits.
+            // x. Substring throws when x has fewer than 4 - level digits.
             if (_zoomLevel.level < 3)
             {
-                zxy = Convert.ToString(xTemp).Substring(0, 4 - _zoomLevel.level) + "/";
+                path = Convert.ToString(x).Substring(0, 4 - _zoomLevel.level) + "/";
             }
 
             // Template placeholders: {0} zoom, {1} x, {2} y, {3} extra path segment, {4} server
             // number.
             String uriString = String.Format(_mapDescriptor.uriTemplate, 
-                16 - _zoomLevel.level, xTemp, yTemp, zxy, server);
+                16 - _zoomLevel.level, x, y, path, server);
             Uri uri = new Uri(uriString);
 
             return uri;
