@@ -429,8 +429,7 @@ namespace TopoMap
             int degrees = (int)decimalDegree;
             double remainingMinutesD = Math.Abs((decimalDegree - degrees)) * 60.0;
             int minutes = (int)remainingMinutesD;
-            double remainingSecondsD = (remainingMinutesD - minutes) * 60.0;
-            double seconds = remainingSecondsD;
+            double seconds = (remainingMinutesD - minutes) * 60.0;
             string sign = (decimalDegree < 0 && degrees == 0) ? "-" : "";
             return String.Format("{3}{0:D3}° {1:D2}' {2:F12}\"", degrees, minutes, seconds, sign);
         }
@@ -486,7 +485,7 @@ namespace TopoMap
 
             double radiusPole = 6356752.3140;
 
-            double radiusEquator = 6378137.0;
+            double radiusEquator = _EARTH_RADIUS_A_GRS80;
 
             double mapScaleFactor = 0.9996;
 
@@ -494,7 +493,7 @@ namespace TopoMap
            
             double eccentricity =  Math.Sqrt(1.0 - (radiusPole/radiusEquator) * (radiusPole/radiusEquator));
             double eccentricitySquared = eccentricity * eccentricity;            
-            double eccentricitySquaredDividedByAMinusEccentricitySquared = eccentricitySquared / (1.0 - eccentricitySquared);
+            double secondEccentricitySquared = eccentricitySquared / (1.0 - eccentricitySquared);
             double thirdFlatteningCoefficient = (radiusEquator - radiusPole) / (radiusEquator + radiusPole);
             double thirdFlatteningCoefficientSquared = thirdFlatteningCoefficient * thirdFlatteningCoefficient;
             double thirdFlatteningCoefficientCubed = thirdFlatteningCoefficientSquared * thirdFlatteningCoefficient;
@@ -549,9 +548,9 @@ namespace TopoMap
             }
 
             // Central meridian of the zone in degrees, e.g. zone 32 gives 6*32-183 = 9.
-            double centristalMeridian = 6 * _zone - 183;
+            double centralMeridian = 6 * _zone - 183;
 
-            double differenceInLongitude = longitude - centristalMeridian ;
+            double differenceInLongitude = longitude - centralMeridian ;
             double differenceInLongitudeInRad = differenceInLongitude * Math.PI / 180.0;
             double differenceInLongitudeInRadSquared = differenceInLongitudeInRad * differenceInLongitudeInRad;
             double differenceInLongitudeInRadCubed = differenceInLongitudeInRadSquared * differenceInLongitudeInRad;
@@ -559,9 +558,9 @@ namespace TopoMap
 
             double term1 = s * mapScaleFactor;
             double term2 = v * sinLatitude * cosLatitude * mapScaleFactor / 2.0;
-            double term3 =  v * sinLatitude * cosLatitudeCubed / 24.0 * (5.0 - tanLatitudeSquared + 9.0 * eccentricitySquaredDividedByAMinusEccentricitySquared * cosLatitudeSquared + 4 * eccentricitySquaredDividedByAMinusEccentricitySquared * eccentricitySquaredDividedByAMinusEccentricitySquared * cosLatitudeToTheFourthPower)  * mapScaleFactor;
+            double term3 =  v * sinLatitude * cosLatitudeCubed / 24.0 * (5.0 - tanLatitudeSquared + 9.0 * secondEccentricitySquared * cosLatitudeSquared + 4 * secondEccentricitySquared * secondEccentricitySquared * cosLatitudeToTheFourthPower)  * mapScaleFactor;
             double term4 = v * cosLatitude  * mapScaleFactor;
-            double term5 =  cosLatitudeCubed * (v / 6.0) * (1.0 - tanLatitudeSquared + eccentricitySquaredDividedByAMinusEccentricitySquared * cosLatitudeSquared) * mapScaleFactor;
+            double term5 =  cosLatitudeCubed * (v / 6.0) * (1.0 - tanLatitudeSquared + secondEccentricitySquared * cosLatitudeSquared) * mapScaleFactor;
 
             _yCoord = term1 + term2 * differenceInLongitudeInRadSquared + term3 * differenceInLongitudeInRadToTheFourthPower;
 
@@ -580,7 +579,7 @@ namespace TopoMap
 		{
             double radiusPole = 6356752.3140;
 
-            double radiusEquator = 6378137.0;
+            double radiusEquator = _EARTH_RADIUS_A_GRS80;
 
             double mapScaleFactor = 0.9996;
 
@@ -588,7 +587,7 @@ namespace TopoMap
             double eccentricitySquared = eccentricity * eccentricity;
             double eccentricityToTheFourthPower = eccentricitySquared * eccentricitySquared;
             double eccentricityToTheSixthPower = eccentricitySquared * eccentricityToTheFourthPower;
-            double eccentricitySquaredDividedByAMinusEccentricitySquared = eccentricitySquared / (1.0 - eccentricitySquared);
+            double secondEccentricitySquared = eccentricitySquared / (1.0 - eccentricitySquared);
 
             // ... determine rectifying radius (a) 
             double a = radiusEquator * (1.0 - (eccentricitySquared / 4.0) - 3.0 * eccentricityToTheFourthPower / 64.0 - 5.0 * eccentricityToTheSixthPower / 256.0);
@@ -643,7 +642,7 @@ namespace TopoMap
             double mValue = 1.0 - l;
             double mValueToThe3Over2 = Math.Sqrt(mValue * mValue * mValue);
             
-            double Eprime2 = eccentricitySquaredDividedByAMinusEccentricitySquared * cosCValue * cosCValue;
+            double Eprime2 = secondEccentricitySquared * cosCValue * cosCValue;
             
             double tanCValueSquared = tanCValue * tanCValue;
             
@@ -667,12 +666,12 @@ namespace TopoMap
 
 
             double term_1 = eSquared / 2.0;
-            double term_2 = (5.0 + 3.0 * tanCValueSquared + 10.0 * Eprime2 - 4.0 * Eprime2Squared - 9.0 * eccentricitySquaredDividedByAMinusEccentricitySquared) * eToTheFourthPower / 24.0;
-            double term_3 = (61.0 + 90.0 * tanCValueSquared + 298.0 * Eprime2 + 45.0 * tanCValueToTheFourthPower - 252.0 * eccentricitySquaredDividedByAMinusEccentricitySquared - 3.0 * Eprime2Squared) * eToTheSixthPower / 720.0;
+            double term_2 = (5.0 + 3.0 * tanCValueSquared + 10.0 * Eprime2 - 4.0 * Eprime2Squared - 9.0 * secondEccentricitySquared) * eToTheFourthPower / 24.0;
+            double term_3 = (61.0 + 90.0 * tanCValueSquared + 298.0 * Eprime2 + 45.0 * tanCValueToTheFourthPower - 252.0 * secondEccentricitySquared - 3.0 * Eprime2Squared) * eToTheSixthPower / 720.0;
 
             double term_4 = e;
             double term_5 = (1.0 + 2.0 * tanCValueSquared + Eprime2) * eCubed / 6.0;
-            double term_6 = (5.0 - 2.0 * Eprime2 + 28.0 * tanCValueSquared - 3.0 * Eprime2Squared + 8.0 * eccentricitySquaredDividedByAMinusEccentricitySquared + 24.0 * tanCValueToTheFourthPower) * eToTheFifthPower / 120.0;
+            double term_6 = (5.0 - 2.0 * Eprime2 + 28.0 * tanCValueSquared - 3.0 * Eprime2Squared + 8.0 * secondEccentricitySquared + 24.0 * tanCValueToTheFourthPower) * eToTheFifthPower / 120.0;
 
             double utmCentralMeridian = 0.0;
 
