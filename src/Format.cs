@@ -358,7 +358,7 @@ namespace TopoMap
             // The name encodes the pixel offset, not the sequence number, and is zero-padded to 10
             // digits so names sort in order. Example: map 3 with xPixelOut 4864 gives 0000014592.
             // A negative offset prints a minus sign and breaks the padding.
-            return String.Format("{0}_{1:D10}_{2:D10}", "Rectangle", 
+            return String.Format("{0}_{1:D10}_{2:D10}", Map.RECTANGLE_PREFIX, 
                 xMapSeq * _mapDescriptor.xPixelOut,
                 yMapSeq * _mapDescriptor.yPixelOut);
         }
@@ -375,9 +375,9 @@ namespace TopoMap
             // One folder per format, zoom, rectangle size and row, so outputs of different sizes
             // never collide. The directory is created as a side effect.
             path += @"\" + _mapDescriptor.mapFormat;
-            path += @"\Zoom_" + _zoomLevel.level;
-            path += String.Format(@"\{0}_{1}_{2}", "Rectangles", xSize, ySize);
-            path += String.Format(@"\{0}_{1:D10}", "Row", yMapSeq * ySize);
+            path += @"\" + Map.ZOOM_PREFIX + "_" + _zoomLevel.level;
+            path += String.Format(@"\{0}_{1}_{2}", Map.RECTANGLES_PREFIX, xSize, ySize);
+            path += String.Format(@"\{0}_{1:D10}", Map.ROW_PREFIX, yMapSeq * ySize);
             path += @"\" + mapGetName(xMapSeq, yMapSeq);
 
             // get only the base path

@@ -22,7 +22,7 @@ namespace TopoMap
         [DllImport("msvcrt.dll", EntryPoint = "memcpy", CallingConvention = CallingConvention.Cdecl)]
         public static extern IntPtr MemCopy(IntPtr dest, IntPtr src, UIntPtr count);
 
-        // Progress Information keys
+        // Prefixes of the folder and file names of tiles and maps
         public const String ZOOM_PREFIX = "Zoom"; 
         public const String RECTANGLES_PREFIX = "Rectangles";
         public const String ROW_PREFIX = "Row";
@@ -494,7 +494,7 @@ namespace TopoMap
         private void notifyProgress(StepEnum step)
         {
             // Progress
-            double progress = (double)(_successfullNumber + _failedNumber) / (double)(_totalNumber);
+            double progress = (double)(_successfullNumber + _failedNumber) / _totalNumber;
 
             // Remaining Time
             double timePassed = DateTime.Now.Subtract(_startTime).TotalSeconds;

@@ -651,11 +651,11 @@ namespace TopoMap
 		{
 			// Checked in this order; the first folder that exists or can be created wins. If the
 			// UserProfile variable is missing, the last entry becomes just "\TopoMap1.2".
-			string[] driveList = {@"F:\TopoMap1.2",
-			                      @"E:\TopoMap1.2",
-			                      @"D:\TopoMap1.2",
-			                      @"C:\TopoMap1.2",
-			                      Environment.GetEnvironmentVariable("UserProfile") + @"\TopoMap1.2"};
+			string[] driveList = {@"F:\" + DEFAULT_PATH,
+			                      @"E:\" + DEFAULT_PATH,
+			                      @"D:\" + DEFAULT_PATH,
+			                      @"C:\" + DEFAULT_PATH,
+			                      Environment.GetEnvironmentVariable("UserProfile") + @"\" + DEFAULT_PATH};
 
 			return selectStoragePath(driveList);
 		}

@@ -293,10 +293,10 @@ namespace TopoMap
             int xPixelIn = _mapDescriptor.xPixelIn;
             int yPixelIn = _mapDescriptor.yPixelIn;
             string ret = _mapDescriptor.storagePath;
-            ret = ret + @"\Zoom_" + _zoomLevel.level;
-            ret = ret + string.Format(@"\{0}_{1}_{2}", "Rectangles", xPixelIn, yPixelIn);
-            ret = ret + string.Format(@"\{0}_{1:D10}", "Row", ySeq * yPixelIn);
-            ret = ret + string.Format(@"\{0}_{1:D10}_{2:D10}.jpg", "Rectangle",
+            ret = ret + @"\" + Map.ZOOM_PREFIX + "_" + _zoomLevel.level;
+            ret = ret + string.Format(@"\{0}_{1}_{2}", Map.RECTANGLES_PREFIX, xPixelIn, yPixelIn);
+            ret = ret + string.Format(@"\{0}_{1:D10}", Map.ROW_PREFIX, ySeq * yPixelIn);
+            ret = ret + string.Format(@"\{0}_{1:D10}_{2:D10}.jpg", Map.RECTANGLE_PREFIX,
                                              xSeq * xPixelIn, ySeq * yPixelIn);
             return ret;
         }
