@@ -136,7 +136,7 @@ namespace TopoMap
         private void _mapSelection_SelectionChanged( object sender, SelectionChangedEventArgs e)
         {
             string name      = (string)e.AddedItems[0];
-            int numberOfMaps = 0;
+            int mapIndex = 0;
 
             foreach (MapDescriptor mapDesc in _mapDescriptors)
             {
@@ -145,10 +145,10 @@ namespace TopoMap
                     break;
                 }
                     
-                numberOfMaps++;
+                mapIndex++;
             }
 
-            _selectedMap = numberOfMaps;
+            _selectedMap = mapIndex;
             _mapFormat.Items.Clear();
             updateMapSelection();
         }
@@ -263,13 +263,13 @@ namespace TopoMap
             myBrush.Color = Colors.Blue;
 
 
-            ColorAnimation anmiBright = new ColorAnimation();
-            anmiBright.From = Colors.LightGray;
-            anmiBright.To = Colors.LightYellow;
-            anmiBright.Duration = new Duration(TimeSpan.FromMilliseconds(1000));
-            anmiBright.AutoReverse = true;
-            anmiBright.RepeatBehavior = RepeatBehavior.Forever;
-            myBrush.BeginAnimation(SolidColorBrush.ColorProperty, anmiBright);
+            ColorAnimation animBright = new ColorAnimation();
+            animBright.From = Colors.LightGray;
+            animBright.To = Colors.LightYellow;
+            animBright.Duration = new Duration(TimeSpan.FromMilliseconds(1000));
+            animBright.AutoReverse = true;
+            animBright.RepeatBehavior = RepeatBehavior.Forever;
+            myBrush.BeginAnimation(SolidColorBrush.ColorProperty, animBright);
 
             _progressBar.Background = myBrush;
 
@@ -332,8 +332,8 @@ namespace TopoMap
                 return;
             }
 
-            string subString = Path.GetDirectoryName(_browseDialog.FileName);
-            if (subString == null)
+            string directory = Path.GetDirectoryName(_browseDialog.FileName);
+            if (directory == null)
             {
                 _storgePathTextBox.Text = "";
                 return;

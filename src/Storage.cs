@@ -69,10 +69,10 @@ namespace TopoMap
         public void tileSet(int xTileSeq, int yTileSeq, string sourceFile)  //fileName und Pfad zur Datei
         {
             string destinationFile = getPath(xTileSeq, yTileSeq, true);
-            string destinationFileName = Path.GetDirectoryName(destinationFile);
-            if (!Directory.Exists(destinationFileName))
+            string destinationDirectory = Path.GetDirectoryName(destinationFile);
+            if (!Directory.Exists(destinationDirectory))
             {
-                Directory.CreateDirectory(destinationFileName);
+                Directory.CreateDirectory(destinationDirectory);
             }
             // File.Move throws if the destination exists, so an older tile is removed first; the
             // counter already holds it, so a replaced tile is not counted again.
@@ -86,7 +86,7 @@ namespace TopoMap
             //count added file to set file counter
             if (!replaced)
             {
-                incrementNumberOfFiles(destinationFileName);
+                incrementNumberOfFiles(destinationDirectory);
             }
         }
 
@@ -188,10 +188,10 @@ namespace TopoMap
         public void mapSet(int xMapSeq, int yMapSeq, string sourceFile)  //fileName und Pfad zur Datei
         {
             string destinationFile = getPath(xMapSeq, yMapSeq, false);
-            string destinationFileName = Path.GetDirectoryName(destinationFile);
-            if (!Directory.Exists(destinationFileName))
+            string destinationDirectory = Path.GetDirectoryName(destinationFile);
+            if (!Directory.Exists(destinationDirectory))
             {
-                Directory.CreateDirectory(destinationFileName);
+                Directory.CreateDirectory(destinationDirectory);
             }
             if (File.Exists(destinationFile))
             {
@@ -226,18 +226,18 @@ namespace TopoMap
 
             // The counter file sits beside the tiles; it only counts *.jpg, so it never counts
             // itself.
-            string readmeFile = string.Format("{0}\\{1}", path, FILE_COUNTER_FILE_NAME);
-            using (StreamWriter newTask = new StreamWriter(readmeFile))
+            string counterFile = string.Format("{0}\\{1}", path, FILE_COUNTER_FILE_NAME);
+            using (StreamWriter writer = new StreamWriter(counterFile))
             {
-                newTask.WriteLine(count);
+                writer.WriteLine(count);
             }
         }
 
         //always count this file by 1
         private void incrementNumberOfFiles(string path)
         {
-            string readmeFile = string.Format("{0}\\{1}", path, FILE_COUNTER_FILE_NAME);
-            if(!File.Exists(readmeFile))
+            string counterFile = string.Format("{0}\\{1}", path, FILE_COUNTER_FILE_NAME);
+            if(!File.Exists(counterFile))
             {
                 setNumberOfFiles(path);
                 return;
@@ -245,11 +245,11 @@ namespace TopoMap
             // Counter only grows; tileSet does not count a replaced tile again, but tileDelete does
             // not decrement it.
             int count = getNumberOfFiles(path);
-            File.Delete(readmeFile);
+            File.Delete(counterFile);
             count++; 
-            using (StreamWriter newTask = new StreamWriter(readmeFile))
+            using (StreamWriter writer = new StreamWriter(counterFile))
             {
-                newTask.WriteLine(count);
+                writer.WriteLine(count);
             }
         } 
 
@@ -260,17 +260,17 @@ namespace TopoMap
             if (!Directory.Exists(path))
                 return 0;
 
-            string readmeFile = string.Format("{0}\\{1}", path, FILE_COUNTER_FILE_NAME);
+            string counterFile = string.Format("{0}\\{1}", path, FILE_COUNTER_FILE_NAME);
             // A missing counter is rebuilt from a directory scan, then read back through the
             // normal path.
-            if (!File.Exists(readmeFile))
+            if (!File.Exists(counterFile))
             {
                 setNumberOfFiles(path);
                 return getNumberOfFiles(path);
             }
 
             String line = null; 
-            using (StreamReader sr = File.OpenText(readmeFile))
+            using (StreamReader sr = File.OpenText(counterFile))
             {
                 line = sr.ReadLine();
                 sr.Close();
@@ -278,7 +278,7 @@ namespace TopoMap
             //file exists, but no counter -> delete, return 0
             if (line == null)
             {
-                File.Delete(readmeFile);
+                File.Delete(counterFile);
                 return 0;
             }
 
